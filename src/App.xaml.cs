@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CustomerServiceAgent
+{
+    public partial class App : Application
+    {
+    }
+}
