@@ -212,8 +212,9 @@ public static class StubServer
                     case "POST uploadFile":
                     case "POST uploadImage":
                         if (file == null || bytes == null) return No("没有上传文件");
-                        string url = "/uploads/" + Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName);
-                        uploads[url.Substring(9)] = bytes;
+                        string name = Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName);
+                        uploads[name] = bytes;
+                        string url = "/uploads/" + name;
                         return Results.Json(new { code = 1, msg = "上传成功", url, fullurl = $"{r.Scheme}://{r.Host}{r.PathBase}{url}", filename = file.FileName, filesize = bytes.Length });
                     case "POST imOpen":
                         var other = data.agents.FirstOrDefault(x => x.id.ToString() == Get(a, "other_id") && x.id != me.id);
